@@ -15,6 +15,10 @@ namespace CybeRix.Classes
             public string ConnectionString { get; set; }
             public string CustomerNumber { get; set; }
             public string ApiKey { get; set; }
+            /// <summary>
+            /// The API root; blank means the public S&S root.
+            /// </summary>
+            public string ApiHost { get; set; }
 
             public bool IncludeSkus { get; set; }
             /// <summary>
@@ -36,7 +40,7 @@ namespace CybeRix.Classes
             if (string.IsNullOrWhiteSpace(options.ApiKey)) throw new ArgumentException("ApiKey is required.", nameof(options));
 
             // All catalog requests in this run go through this single client.
-            var client = new SsActivewearClient(options.CustomerNumber, options.ApiKey, "https://api.ssactivewear.com");
+            var client = new SsActivewearClient(options.CustomerNumber, options.ApiKey, options.ApiHost);
 
             log?.Report("Ensuring tables exist…");
             EnsureTables(options.ConnectionString);
