@@ -19,13 +19,13 @@ namespace Tests
 
         public StandIn(string script, int port, string arguments = "")
         {
-            var stubs = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(stubs, "stubs")))
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
             {
-                stubs = Path.GetDirectoryName(stubs.TrimEnd(Path.DirectorySeparatorChar));
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             }
 
-            var start = new ProcessStartInfo("python3", $"\"{Path.Combine(stubs, "stubs", script)}\" --port {port} {arguments}")
+            var start = new ProcessStartInfo("python3", $"\"{Path.Combine(root, "stubs", script)}\" --port {port} {arguments}")
             {
                 UseShellExecute = false,
                 RedirectStandardError = true
