@@ -122,6 +122,7 @@ class Reader:
         name = self.take(self.unpack("<B") * 2).decode("utf-16-le")
         self.take(1)
         kind = self.unpack("<B")
+        # NVARCHAR reads its maximum length here: 0xFFFF means a chunked (PLP) value follows.
         if kind == 0xE7 and self.unpack("<H") == 0xFFFF:
             self.take(5)
             if self.unpack("<Q") == 2 ** 64 - 1:
@@ -134,6 +135,7 @@ class Reader:
             self.take(5 if kind == 0xE7 else 9)
             size = self.unpack("<H" if kind == 0xE7 else "<i")
             return name, None if size in (0xFFFF, -1) else self.take(size).decode("utf-16-le")
+        # Fixed-size types have a length byte; DECIMALN adds precision and scale, the last of these.
         scale = self.take(3 if kind in (0x6A, 0x6C) else 1)[-1]
         data = self.take(self.unpack("<B"))
         if not data:
