@@ -142,11 +142,10 @@ namespace WebScreenPrint.DataConnection
                             }
                         }
 
-                        var pwd = passwordEncrypted;
                         cs.UserID = user;
                         // A password that fails to decrypt becomes an empty string rather than an
                         // exception.
-                        cs.Password = DecryptCode(pwd);
+                        cs.Password = DecryptCode(passwordEncrypted);
                         cs.InitialCatalog = dbname;
                         cs.DataSource = server;
                         cs.ConnectTimeout = 30;
