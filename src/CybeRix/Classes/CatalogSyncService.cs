@@ -172,7 +172,7 @@ namespace CybeRix.Classes
                     int wait = Math.Min(delayMs, 120000);
                     log?.Report($"Rate limited / unavailable (HTTP {ex.StatusCode}). Waiting {wait}ms then retry {attempt + 1}/{maxAttempts}…");
                     await Task.Delay(wait, cancellationToken).ConfigureAwait(false);
-                    delayMs = (int)Math.Round(delayMs * 2.0);
+                    delayMs *= 2;
                 }
                 catch (SsActivewearClient.SsApiException ex) when (ex.StatusCode == 404)
                 {
@@ -180,7 +180,7 @@ namespace CybeRix.Classes
                     // maxAttempts.
                     if (attempt < 3)
                     {
-                        log?.Report($"HTTP 404 for {brand} {style}. Waiting {15000}ms then retry {attempt + 1}/{maxAttempts}…");
+                        log?.Report($"HTTP 404 for {brand} {style}. Waiting 15000ms then retry {attempt + 1}/{maxAttempts}…");
                         await Task.Delay(15000, cancellationToken).ConfigureAwait(false);
                         continue;
                     }
