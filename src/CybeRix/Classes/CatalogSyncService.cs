@@ -1,4 +1,3 @@
-using CybeRix.Classes;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
