@@ -119,14 +119,12 @@ namespace CybeRix.Classes
         public static string BuildProductsUrlPath(string styleName, string brandName)
         {
             string q = ((brandName ?? "").Trim() + " " + (styleName ?? "").Trim()).Trim();
-            string enc = Uri.EscapeDataString(q);
-            return "/v2/products/?style=" + enc;
+            return "/v2/products/?style=" + Uri.EscapeDataString(q);
         }
 
         public List<Sku> GetProducts(string styleName, string brandName)
         {
-            string path = BuildProductsUrlPath(styleName, brandName);
-            return Get<List<Sku>>(path);
+            return Get<List<Sku>>(BuildProductsUrlPath(styleName, brandName));
         }
 
         /// <summary>
